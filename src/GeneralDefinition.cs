@@ -48,7 +48,7 @@ namespace Ocean_Leak_Test.Source
     internal enum ProcessState
     {
         ChangeCavity, EndTest, StartCavity, InitializeCavity, PumpPressure,
-        StopPumpPressure, DistributeToChamber, HoldPressure, MeasureLeakage, SaveReport, FinalStep
+        StopPumpPressure, DistributeToChamber, HoldPressure, MeasureLeakage, SaveReport, FinalStep, None
     };
 
     internal enum CavityState
@@ -117,7 +117,7 @@ namespace Ocean_Leak_Test.Source
 namespace Ocean_Leak_Test.Source
 {
     #region Generic delegate
-    public delegate void delegateSetting(string key, object[] obj);
+    public delegate void delegateSetting(string key, params object[] obj);
     public delegate void delegateSetParameter(Parameter param);
     public delegate void f_SetPressure(double value);
     /// <summary>
