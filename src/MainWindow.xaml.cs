@@ -636,6 +636,7 @@ namespace Ocean_Leak_Test
     }
     private void Ui_Loaded(object sender, RoutedEventArgs e)
     {
+      applicationTask.UiLoaded();
       if (VisualTreeHelper.GetChild(gridData, 0) is Decorator border)
       {
         if (border.Child is ScrollViewer scroll)

@@ -194,13 +194,15 @@ namespace Ocean_Leak_Test
         }
 
         /// <summary>
-        /// After this, pressure polls call UpdatePressure, and tests can start.
+        /// After this, pressure polls call UpdatePressure, board inputs call CheckButton, and tests can
+        /// start.
         /// </summary>
         public void SetTask(ref TaskArduino taskArduino, ref TaskPressure taskPressure)
         {
             this.taskArduino = taskArduino;
             this.taskPressure = taskPressure;
             taskPressure.AddPollDelegate(UpdatePressure);
+            taskArduino.AddEventInput(CheckButton);
             taskOk = true;
             testEnable = true;
         }

@@ -95,7 +95,6 @@ namespace Ocean_Leak_Test.Source
         public ApplicationTask()
         {
             Debug.SetLogDirectory("Logs");
-            InitConfig();
             taskArduino = new TaskArduino();
             taskPressure = new TaskPressure();
             taskNFC = new TaskNFC();
@@ -109,6 +108,7 @@ namespace Ocean_Leak_Test.Source
             parameter.TestDuration = 5.0;
             parameter.FillDuration = 1.7;
             parameter.TestThreshold = .08;
+            InitConfig();
             SetParameter(parameter);
 
             currentState = ProcessState.ChangeCavity;
@@ -440,6 +440,8 @@ namespace Ocean_Leak_Test.Source
             {
                 eStopActive = true;
                 EStopWarning = new EmergencyWarning();
+                EStopWarning.Warning = "EMERGENCY STOP";
+                EStopWarning.Message = "Release the emergency stop to continue.";
                 EStopWarning.Show();
             }
         }
@@ -1201,10 +1203,10 @@ namespace Ocean_Leak_Test.Source
                     SetValve(currentTestCavity, 0);
                     string time = StopTimer();
                     reportData.TestDuration = time;
+                    SetCountByResult();
                     AppendTestData(reportData);
                     WriteReport(currentTestCavity, "Time = " + time);
                     Debug.Log("Test cavity done, result ", reportData.Result, "(", time, ")");
-                    SetCountByResult();
                     config.TestCount = testCount;
                     GoToState(ProcessState.FinalStep);
                     break;
@@ -1309,7 +1311,8 @@ namespace Ocean_Leak_Test.Source
             {
                 Model = "Medallion",
                 TestStation = "01",
-                OperatorID = testInfo.OperatorName
+                OperatorName = testInfo.OperatorName,
+                OperatorID = testInfo.OperatorId
             };
         }
 
