@@ -153,12 +153,12 @@ namespace Ocean_Leak_Test
         }
       }
 
+      cmbOperator.ItemsSource = operators;
+
       if (operators.Count > 0)
       {
         cmbOperator.SelectedIndex = 0;
       }
-
-      cmbOperator.ItemsSource = operators;
     }
     /// <summary>
     /// The file is created with a single default line if it is absent. Blank or whitespace-only

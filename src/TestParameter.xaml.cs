@@ -403,6 +403,7 @@ namespace Ocean_Leak_Test
                     pressureP2 = GetPressure();
                     pressureLeak = (pressureP1 - pressureP2);
                     chart.MeasureLeakage(pressureP2);
+                    chart.PressureLeakage = pressureLeak;
                     SetText(txtP1, string.Format("{0:N3} ({1:N3})", pressureP1, chart.PressureP1));
                     SetText(txtP2, pressureP2.ToString("N3"));
                     SetText(txtLeakrate, string.Format("{0:N3} ({1:N3})", pressureLeak, chart.PressureLeakage));

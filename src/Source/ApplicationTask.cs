@@ -737,6 +737,7 @@ namespace Ocean_Leak_Test.Source
             tryToStop = true;
             testLoopActive = false;
             dataManager.StopScan();
+            uiMethod.f_WriteStatusCavity(currentTestCavity, "STOP", "r");
 
             ResetTest();
 
@@ -745,7 +746,6 @@ namespace Ocean_Leak_Test.Source
                 idleWaiting = false;
             }
             testActive = false;
-            uiMethod.f_WriteStatusCavity(currentTestCavity, "STOP", "r");
         }
 
         /// <summary>
@@ -824,8 +824,10 @@ namespace Ocean_Leak_Test.Source
                 {
                     CylinderPress(ca, true);
                     CylinderPress(cb, true);
-                    cavityState[ca - 1] = CavityState.Ready;
-                    cavityState[cb - 1] = CavityState.Ready;
+                    if (testCavityEnable[ca - 1])
+                        cavityState[ca - 1] = CavityState.Ready;
+                    if (testCavityEnable[cb - 1])
+                        cavityState[cb - 1] = CavityState.Ready;
                 }
                 stop = false;
             }
@@ -1194,8 +1196,8 @@ namespace Ocean_Leak_Test.Source
                     reportData.LeakRate = CommonParameter.ConvertPressure(pressureP3);
                     reportData.LeakSlope = chartingData.GetSlope();
                     bool result = EvaluateTest(pressureP3);
-                    reportData.Pass = result;
                     reportData.DefeatCode = "Air Leakage";
+                    reportData.Pass = result;
                     WriteReport(currentTestCavity, "Test" + reportData.Result.ToLower());
                     GoToState(ProcessState.SaveReport);
                     break;

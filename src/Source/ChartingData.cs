@@ -77,12 +77,12 @@ namespace Ocean_Leak_Test.Source
         public double CalculateSlope()
         {
             double result = 0;
-            // The divisor adds the two sample times rather than taking their difference, so both
-            // X1 and X2 must have been set (HoldPressure and MeasureLeakage) before this is
-            // called. With zero seconds in both, the result is infinity or NaN.
-            result = this.PressureLeakage / (SlopeX1.Seconds + SlopeX2.Seconds);
+            // The divisor is the time between the two sample points, so both X1 and X2 must
+            // have been set (HoldPressure and MeasureLeakage) before this is called. With no
+            // time between them, the result is infinity or NaN.
+            result = this.PressureLeakage / (SlopeX2.Seconds - SlopeX1.Seconds);
             // The sign is forced negative so a positive leakage still reads as a falling slope.
-            // For example, leakage 0.5 over 10 s plus 15 s gives 0.02, which becomes -0.02 and
+            // For example, leakage 0.5 from 10 s to 35 s gives 0.02, which becomes -0.02 and
             // then -20 after scaling.
             if (result > 0)
             {

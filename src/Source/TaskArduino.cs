@@ -251,7 +251,7 @@ namespace Ocean_Leak_Test.Source
         public bool GetNo() { return buttonStop; }
 
         /// <summary>
-        /// Wait sensor to be triggered or timeout, return false if curtain sensor is triggered while waiting.
+        /// Wait sensor to be triggered or timeout, return false on timeout or if curtain sensor is triggered while waiting.
         /// </summary>
         /// <param name="cavity"></param>
         /// <param name="timeout"></param>
@@ -270,14 +270,13 @@ namespace Ocean_Leak_Test.Source
 
                 long diff = DateTime.Now.Ticks - tick;//TIME-OUT CHECKER
 
-                // Timeout is logged and still returns true, the same as success. Only a curtain
-                // trigger returns false.
+                // Timeout is logged and returns false, as does a curtain trigger.
                 if (diff >= wait) //if WAITING SENSOR TIME-OUT
                 {
                     string source = $@"!!! failed getting sensor input within timeout ({(float)timeout / 1000d}s) !!!";
                     source += Environment.NewLine + $"!!! cylinder sensor cavity {cavity} !!!";
                     Debug.Log(source);
-                    break;
+                    return false;
                 }
 
                 if(Sensors[cavity - 1]==false)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Ocean_Leak_Test.Source;
@@ -21,15 +22,20 @@ namespace Ocean_Leak_Test.Tests
         {
             ChartingData chart = new ChartingData { Title = "Part 7" };
             chart.PumpPressure();
+            Thread.Sleep(300);
             Sample(chart, 40, 41, 42);
             chart.DistributePressure();
+            Stopwatch hold = Stopwatch.StartNew();
             Sample(chart, 36);
             chart.HoldPressure();
             Sample(chart, 35.9);
             chart.MeasureLeakage(35.8);
+            hold.Stop();
             chart.PressureLeakage = 0.2;
             chart.Pass = false;
 
+            // The leakage is spread over the time between the first and last hold samples only.
+            Assert.True(chart.CalculateSlope() < -0.2 / hold.Elapsed.TotalSeconds * 1000);
             Assert.Matches(@"^-[0-9,]+\.[0-9]{2} %$", chart.GetSlope());
 
             string name = Path.Combine(TempFolder.Make(), "trial");

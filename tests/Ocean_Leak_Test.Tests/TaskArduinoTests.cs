@@ -39,7 +39,7 @@ namespace Ocean_Leak_Test.Tests
 
             arduino.SimulateInput(4, true);
             watch.Restart();
-            Assert.True(arduino.WaitSensor(2, 300, true));
+            Assert.False(arduino.WaitSensor(2, 300, true));
             Assert.True(watch.ElapsedMilliseconds >= 250);
         }
     }
