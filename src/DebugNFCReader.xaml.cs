@@ -32,6 +32,7 @@ namespace Ocean_Leak_Test
                 txtPath.Text = nFCReaders[0].deviceInstancePath;
             }
             loopActive = false;            
+            Closed += (sender, e) => loopActive = false;
         }
 
         public void SetTask(ref TaskNFC task)
@@ -56,12 +57,13 @@ namespace Ocean_Leak_Test
                 taskNFC.SetDevice(txtPath.Text);
                 txtData.Text = txtData.Text + Environment.NewLine + taskNFC.Reset();
             }
-            else if (action == "Start")
+            else if (action == "Start" && !loopActive)
             {
                 // The loop thread reads loopActive each pass, so Stop only ends it after the
                 // current GetNFCID call returns.
                 loopActive = true;
                 txtData.Text = "";
+                data = "";
 
                 threadScan = new Thread(ScanLoop);
                 threadScan.Start();

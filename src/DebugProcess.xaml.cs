@@ -64,12 +64,12 @@ namespace Ocean_Leak_Test
 
             if (action == "Start Loop")
             {
-                tempButton.Content = "Stop and Reset";
                 // If parsing fails, totalLoop becomes 0. In that case, and for any value at or
-                // below 0, no test is started even though the button text has already changed.
+                // below 0, no test is started and the button text stays.
                 Int32.TryParse(txtLoopCount.Text, out totalLoop);
                 if (totalLoop > 0)
                 {
+                    tempButton.Content = "Stop and Reset";
                     currentLoop = 0;
                     SetText(txtLoopDone, currentLoop.ToString() + "/" + totalLoop.ToString());
                     applicationTask.StartLoopTest(totalLoop);

@@ -379,8 +379,8 @@ namespace Ocean_Leak_Test
       {
         info.OperatorId = txtOperatorID.Text;
 
-        Operator op = (Operator)cmbOperator.SelectedItem;
-        info.OperatorName = op.Name;
+        // With no operator selected, the typed ID goes without a name.
+        info.OperatorName = cmbOperator.SelectedItem is Operator op ? op.Name : null;
       }
     }
     private void cmbChange(object sender, SelectionChangedEventArgs e)

@@ -79,12 +79,13 @@ namespace Ocean_Leak_Test
         }
 
         /// <summary>
-        /// Closing always drops the pressure controller, releases all four cylinders and closes all
-        /// four valves; this needs SetTask to have run first, since taskPressure and taskArduino
-        /// are used here without a check.
+        /// Closing stops a running test, drops the pressure controller, releases all four cylinders
+        /// and closes all four valves; this needs SetTask to have run first, since taskPressure and
+        /// taskArduino are used here without a check.
         /// </summary>
         private void WinClose(object sender, CancelEventArgs e)
         {
+            StopTest();
             taskPressure.SetControllerState(0);
             CylinderRelease(1);
             CylinderRelease(2);
@@ -222,7 +223,7 @@ namespace Ocean_Leak_Test
                 EmergencyStop();
                 return;
             }
-            testEnable = taskOk;
+            testEnable = taskOk && !testActive;
         }
 
         /// <summary>
@@ -235,18 +236,27 @@ namespace Ocean_Leak_Test
             if (type == "Ok")
             {
                 List<Source.Parameter> ps = new List<Source.Parameter>();
-                for (int i = 0; i < 4; i++)
+                try
                 {
-                    Source.Parameter p = new Source.Parameter
+                    for (int i = 0; i < 4; i++)
                     {
-                        PumpPressure = Convert.ToDouble(inputTexts[i].txtPumpPressure.Text),
-                        TestPressure = Convert.ToDouble(inputTexts[i].txtTestPressure.Text),
-                        PumpDuration = Convert.ToDouble(inputTexts[i].txtPumpDuration.Text),
-                        TestDuration = Convert.ToDouble(inputTexts[i].txtTestDuration.Text),
-                        FillDuration = Convert.ToDouble(inputTexts[i].txtFillDuration.Text),
-                        TestThreshold = Convert.ToDouble(inputTexts[i].txtTestThreshold.Text)
-                    };
-                    ps.Add(p);
+                        Source.Parameter p = new Source.Parameter
+                        {
+                            PumpPressure = Convert.ToDouble(inputTexts[i].txtPumpPressure.Text),
+                            TestPressure = Convert.ToDouble(inputTexts[i].txtTestPressure.Text),
+                            PumpDuration = Convert.ToDouble(inputTexts[i].txtPumpDuration.Text),
+                            TestDuration = Convert.ToDouble(inputTexts[i].txtTestDuration.Text),
+                            FillDuration = Convert.ToDouble(inputTexts[i].txtFillDuration.Text),
+                            TestThreshold = Convert.ToDouble(inputTexts[i].txtTestThreshold.Text)
+                        };
+                        ps.Add(p);
+                    }
+                }
+                catch (FormatException)
+                {
+                    // Nothing is saved and the window stays open for the field to be mended.
+                    MessageBox.Show("Every field needs a number.", "Invalid Parameter", MessageBoxButton.OK);
+                    return;
                 }
 
                 // Parameters are written between SetBuffer and SaveBuffer so the whole set is
@@ -291,15 +301,23 @@ namespace Ocean_Leak_Test
 
             // Parameters are read from the editors as shown, not from the saved config, so a trial
             // run uses unsaved edits.
-            parameter = new Source.Parameter
+            try
             {
-                PumpPressure = Convert.ToDouble(inputTexts[cavity-1].txtPumpPressure.Text),
-                TestPressure = Convert.ToDouble(inputTexts[cavity-1].txtTestPressure.Text),
-                TestThreshold = Convert.ToDouble(inputTexts[cavity-1].txtTestThreshold.Text),
-                PumpDuration = Convert.ToDouble(inputTexts[cavity-1].txtPumpDuration.Text),
-                FillDuration = Convert.ToDouble(inputTexts[cavity-1].txtFillDuration.Text),
-                TestDuration = Convert.ToDouble(inputTexts[cavity-1].txtTestDuration.Text)
-            };
+                parameter = new Source.Parameter
+                {
+                    PumpPressure = Convert.ToDouble(inputTexts[cavity-1].txtPumpPressure.Text),
+                    TestPressure = Convert.ToDouble(inputTexts[cavity-1].txtTestPressure.Text),
+                    TestThreshold = Convert.ToDouble(inputTexts[cavity-1].txtTestThreshold.Text),
+                    PumpDuration = Convert.ToDouble(inputTexts[cavity-1].txtPumpDuration.Text),
+                    FillDuration = Convert.ToDouble(inputTexts[cavity-1].txtFillDuration.Text),
+                    TestDuration = Convert.ToDouble(inputTexts[cavity-1].txtTestDuration.Text)
+                };
+            }
+            catch (FormatException)
+            {
+                MessageBox.Show("Every field needs a number.", "Invalid Parameter", MessageBoxButton.OK);
+                return;
+            }
             txtLeakrate.Text = "";
             txtP1.Text = "";
             txtP2.Text = "";
@@ -311,7 +329,9 @@ namespace Ocean_Leak_Test
             SetText(lblPass, "");
 
             // The run leaves the UI thread so the blocking waits in GoToState do not freeze the
-            // window; UI updates go through SetText.
+            // window; UI updates go through SetText. testEnable is cleared here, on the UI thread,
+            // so a second click cannot start a second run.
+            testEnable = false;
             threadTest = new Thread(TestCavity);
             threadTest.Start();
         }
@@ -322,16 +342,11 @@ namespace Ocean_Leak_Test
         }
 
         /// <summary>
-        /// testEnable guards against a second run; it is cleared at the start and restored only
-        /// when the state loop ends.
+        /// testEnable guards against a second run; Test_Click clears it and it is restored only
+        /// when the state loop ends, unless the emergency stop is still active.
         /// </summary>
         private void TestAsync()
         {
-            if (!testEnable)
-            {
-                return;
-            }
-            testEnable = false;
             chart = new ChartingData();
             chart.Title = "Test " + cavity.ToString();
             testState = TestState.Initialize;
@@ -341,7 +356,11 @@ namespace Ocean_Leak_Test
                 SetText(txtState, testState.ToString());
                 TestLoop();
             }
-            testEnable = true;
+            // A stop can end the loop in any state, so the timer stops and the controller,
+            // cylinders and valves are switched off as on closing.
+            dispatherTimer.Stop();
+            WinClose(null, null);
+            testEnable = !taskArduino.GetEStop();
         }
 
         /// <summary>
@@ -372,7 +391,11 @@ namespace Ocean_Leak_Test
                     SetValve(2, 0);
                     SetValve(3, 0);
                     SetValve(4, 0);
-                    CylinderPress(cavity);
+                    if (!CylinderPress(cavity))
+                    {
+                        StopTest();
+                        break;
+                    }
                     StartTimer();
                     taskPressure.SetPressure(parameter.PumpPressure);
                     taskPressure.SetControllerState(1);
@@ -513,15 +536,16 @@ namespace Ocean_Leak_Test
         }
 
         /// <summary>
-        /// The clamp is released right away if the light curtain is active at the start or, when
-        /// waiting, the sensor does not respond within 2000 ms.
+        /// The clamp is not pressed if the light curtain is active at the start and is released
+        /// if, when waiting, the sensor does not respond within 2000 ms; both return false.
         /// </summary>
-        private void CylinderPress(int cavity, bool wait = true)
+        private bool CylinderPress(int cavity, bool wait = true)
         {
             bool front = false;
             if (taskArduino.GetCurtain())
             {
                 front = true;
+                return !front;
             }
             taskArduino.SetRelay(cavity, 1);
             if (wait)
@@ -539,6 +563,7 @@ namespace Ocean_Leak_Test
             {
                 CylinderRelease(cavity);
             }
+            return !front;
         }
 
         private void CylinderRelease(int cavity)

@@ -134,10 +134,9 @@ namespace Ocean_Leak_Test
                 {
                     changeSetting("PortArduino", cmbArduino.SelectedValue.ToString());
                 }
-                if(cmbPace5000.SelectedValue != null)
+                if(cmbPace5000.SelectedValue != null && cmbBaudratePace.SelectedValue != null)
                 {
-                    // The baud rate is sent only with the Pace5000 port, and it must have a
-                    // selection whenever that port does.
+                    // The baud rate is sent only with the Pace5000 port, so both need a selection.
                     changeSetting("PortPace5000", cmbPace5000.SelectedValue.ToString(), cmbBaudratePace.SelectedValue.ToString());
                 }
                 // This check is always true for a two-state checkbox.

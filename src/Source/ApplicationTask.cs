@@ -137,6 +137,8 @@ namespace Ocean_Leak_Test.Source
 
         public void Terminate()
         {
+            // The test is stopped first, since its reset opens the valves that are closed below.
+            StopTest();
             CylinderRelease(1);
             CylinderRelease(2);
             CylinderRelease(3);
@@ -148,7 +150,6 @@ namespace Ocean_Leak_Test.Source
             dataManager.Terminate();
             taskPressure.StopReading();
             taskNFC.Stop();
-            StopTest();
             Debug.EndDebug();
 
             if (IsWindowOpen<TesterSetting>())
@@ -176,8 +177,8 @@ namespace Ocean_Leak_Test.Source
             taskPressure.ChangeBaudrate(baudrate);
             uiMethod.f_setComStatus(1,
                 taskPressure.Activate(config.PortPace5000));
-            // The returned task is not awaited, so this line does not delay anything.
-            Task.Delay(50);
+            // The port settles for 50 ms before polling starts.
+            Task.Delay(50).Wait();
             taskPressure.StartReading();
             taskPressure.AddPollDelegate(uiMethod.f_SetPressure);
             taskPressure.AddPollDelegate(UpdateReading);
@@ -185,7 +186,7 @@ namespace Ocean_Leak_Test.Source
             //arduino
             uiMethod.f_setComStatus(0,
                 taskArduino.Activate(config.PortArduino));
-            Task.Delay(100);
+            Task.Delay(100).Wait();
             taskArduino.AddEventInput(CheckButton);
             taskArduino.SetRxDelegate(UpdateRx);
 
@@ -1037,6 +1038,8 @@ namespace Ocean_Leak_Test.Source
                 {
                     Debug.Log("TestLoop Exception :", currentState.ToString());
                     Debug.Log(ex.Message);
+                    // A failed step is not retried: the test stops as on the Stop button.
+                    StopTest();
                 }
             }
             if (debugProcess != null)
@@ -1064,8 +1067,8 @@ namespace Ocean_Leak_Test.Source
                     {
                         // In two-by-two mode, the first cavity of a pair waits here in ReadyWait
                         // until its partner is scanned and both cylinders close together. This
-                        // thread blocks until StartCavity marks the pair Ready.
-                        while (cavityState[currentTestCavity - 1] == CavityState.ReadyWait)
+                        // thread blocks until StartCavity marks the pair Ready or the test stops.
+                        while (cavityState[currentTestCavity - 1] == CavityState.ReadyWait && testActive)
                         {
                             Thread.Sleep(50);
                         }

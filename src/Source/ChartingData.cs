@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace Ocean_Leak_Test.Source
@@ -150,7 +152,7 @@ namespace Ocean_Leak_Test.Source
         {
             // Phase times are written as seconds since pump start. A phase that never ran leaves
             // DateTime default, which gives a large negative number.
-            return (time - timePumpPressure).TotalSeconds.ToString("N3");
+            return (time - timePumpPressure).TotalSeconds.ToString("F3", CultureInfo.InvariantCulture);
         }
 
         public void AddData(double value)
@@ -198,10 +200,10 @@ namespace Ocean_Leak_Test.Source
 
             for (int i = 0; i < length; i++)
             {
-                // "N3" adds group separators from the current culture, for example 1,234.500. That
-                // can break the JSON array and the Python literals once values reach 1000.
-                data_X[i] = plotData[i].Seconds.ToString("N3");
-                data_Y[i] = plotData[i].Value.ToString("N3");
+                // Numbers are written with a dot and no group separators, for example 1234.500,
+                // whatever the current culture, so the JSON array and the Python literals hold.
+                data_X[i] = plotData[i].Seconds.ToString("F3", CultureInfo.InvariantCulture);
+                data_Y[i] = plotData[i].Value.ToString("F3", CultureInfo.InvariantCulture);
             }
 
             string strTime = string.Join(", ", data_X);
@@ -217,11 +219,11 @@ namespace Ocean_Leak_Test.Source
             content += string.Format("    \"timeHoldPressure\": {0},{1}", TimeToDataX(timeHoldPressure), he);
             content += string.Format("    \"timeMeasureLeakage\": {0},{1}", TimeToDataX(timeMeasureLeakage), he);
             content += he;
-            content += string.Format("    \"PressureP1\": {0},{1}", PressureP1, he);
-            content += string.Format("    \"PressureP2\": {0},{1}", PressureP2, he);
-            content += string.Format("    \"PressureLeakage\": {0},{1}", PressureLeakage, he);
-            content += string.Format("    \"PressureHighest\": {0},{1}", PressureHighest, he);
-            content += string.Format("    \"PressureEdgeLow\": {0}{1}", PressureEdgeLow, he);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP1\": {0},{1}", PressureP1, he);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP2\": {0},{1}", PressureP2, he);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureLeakage\": {0},{1}", PressureLeakage, he);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureHighest\": {0},{1}", PressureHighest, he);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureEdgeLow\": {0}{1}", PressureEdgeLow, he);
             content += "}";
 
             File.WriteAllText(filename, content);
@@ -240,8 +242,8 @@ namespace Ocean_Leak_Test.Source
 
             for (int i = 0; i < length; i++)
             {
-                data_X[i] = plotData[i].Seconds.ToString("N3");
-                data_Y[i] = plotData[i].Value.ToString("N3");
+                data_X[i] = plotData[i].Seconds.ToString("F3", CultureInfo.InvariantCulture);
+                data_Y[i] = plotData[i].Value.ToString("F3", CultureInfo.InvariantCulture);
             }
 
             string strTime = string.Join(", ", data_X);
@@ -295,7 +297,7 @@ namespace Ocean_Leak_Test.Source
                 "print(\"Generating Chart ... please wait!\")",
                 "",
                 
-                string.Format("floor = {0:N3}", floor),
+                string.Format(CultureInfo.InvariantCulture, "floor = {0:F3}", floor),
                 "ceiling = round(np.amax(data_y)) + 3",
                 "fig = px.line(x= data_x, y= data_y, labels={'x': 'time', 'y': 'Pressure'}, title='"+title+"')",
                 "def AddV(x_pos):",
@@ -327,8 +329,7 @@ namespace Ocean_Leak_Test.Source
         }
 
         /// <summary>
-        /// async void means any exception thrown while starting python is not observed by the
-        /// caller.
+        /// Python is started off the caller's thread; RunPython logs a failed start.
         /// </summary>
         public async void Launch()
         {
@@ -346,7 +347,7 @@ namespace Ocean_Leak_Test.Source
             ProcessStartInfo info = new ProcessStartInfo();
 
             // This relies on "python" being resolvable on PATH. The process is started and not
-            // waited on or disposed.
+            // waited on; its handle is released once it has started.
             info.FileName = "python";
             info.UseShellExecute = false;
             info.WorkingDirectory = folder;
@@ -357,7 +358,16 @@ namespace Ocean_Leak_Test.Source
             info.Arguments = "\""+currentFile+"\"";
 
             cmd.StartInfo = info;
-            cmd.Start();
+            try
+            {
+                cmd.Start();
+            }
+            catch (Win32Exception e)
+            {
+                // Without python the script stays in its folder and no chart is shown.
+                Debug.Log("Cannot start python :", e.Message);
+            }
+            cmd.Dispose();
         }
     }
 }

@@ -82,6 +82,7 @@ namespace Ocean_Leak_Test.Source
         private static bool stopScan;
 
         private static bool timeoutTrigger;
+        private static int scanCount;
         public DataManager()
         {
             ReportData = new System.Collections.ObjectModel.ObservableCollection<TestReport>();
@@ -205,8 +206,10 @@ namespace Ocean_Leak_Test.Source
         private async void TimeoutScan(int duration)
         {
             timeoutTrigger = false;
+            int scan = ++scanCount;
             await Task.Delay(duration);
-            if(!timeoutTrigger)
+            // Only the timer of the latest check raises the flag.
+            if(!timeoutTrigger && scan == scanCount)
             {
                 timeoutTrigger = true;
             }
@@ -366,9 +369,9 @@ namespace Ocean_Leak_Test.Source
                 Directory.CreateDirectory(strPath);
 
             string filepath = System.IO.Path.Combine(strPath, DateTime.Today.ToString("yyyyMMdd") + ".txt");
-            // hh is the 12-hour clock, so morning and afternoon entries look alike within one
-            // daily file.
-            string data = $"{DateTime.Now.ToString("hhmmssff")}\t{text}";
+            // HH is the 24-hour clock, so morning and afternoon entries differ within one daily
+            // file.
+            string data = $"{DateTime.Now.ToString("HHmmssff")}\t{text}";
 
             using (StreamWriter writer = File.AppendText(filepath))
             {

@@ -92,7 +92,10 @@ namespace Ocean_Leak_Test.Source
             {
                 texts = new List<string>();
             }
-            texts.Add(text);
+            lock (writerLock)
+            {
+                texts.Add(text);
+            }
 
             await Task.Run(() =>
             {
@@ -102,23 +105,24 @@ namespace Ocean_Leak_Test.Source
         }
 
         /// <summary>
-        /// Busy flag so that only one WriteLog call drains the queue at a time.
+        /// Lock so that only one WriteLog call drains the queue at a time and Log adds to it only in
+        /// between; it is released even when the file cannot be written.
         /// </summary>
-        static bool writerBusy = false;
+        static readonly object writerLock = new object();
         private static void WriteLog()
         {
-            if (writerBusy) { do { } while (writerBusy); }
-            writerBusy = true;
-            using (StreamWriter writer = File.AppendText(logFile))
+            lock (writerLock)
             {
-                while (texts.Count > 0)
+                using (StreamWriter writer = File.AppendText(logFile))
                 {
-                    string t = texts[0];
-                    writer.WriteLine(t);
-                    texts.RemoveAt(0);
+                    while (texts.Count > 0)
+                    {
+                        string t = texts[0];
+                        writer.WriteLine(t);
+                        texts.RemoveAt(0);
+                    }
                 }
             }
-            writerBusy = false;
         }
     }
 

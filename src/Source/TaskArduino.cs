@@ -56,17 +56,21 @@ namespace Ocean_Leak_Test.Source
         private void TaskRx(string data)
         {
             // Processing is pushed to the thread pool so the DataReceived thread returns
-            // immediately. Frames can therefore be processed out of order.
+            // immediately. Each frame is chained after the one before it, so frames are processed
+            // one at a time and in the order they arrived.
             RunAsync(data);
         }
 
+        private Task lastFrame = Task.FromResult(0);
         private async void RunAsync(string data)
         {
-            await Task.Run(() =>
+            Task frame;
+            lock (eventInputs)
             {
                 // trim EOL, # and $
-                ProcessData(data);
-            });
+                frame = lastFrame = lastFrame.ContinueWith(t => ProcessData(data));
+            }
+            await frame;
 
             // rx_delegate is invoked only after ProcessData has updated the inputs and sensors, so
             // the delegate sees the new state.

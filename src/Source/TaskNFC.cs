@@ -266,8 +266,15 @@ namespace Ocean_Leak_Test.Source
         {
             DateTime scanTime0 = DateTime.Now;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
-            ManagementObjectCollection deviceCollection = searcher.Get();
-            int count = deviceCollection.Cast<ManagementObject>().Count();
+            int count = 0;
+            using (ManagementObjectCollection deviceCollection = searcher.Get())
+            {
+                foreach (ManagementObject device in deviceCollection)
+                {
+                    device.Dispose();
+                    count++;
+                }
+            }
             searcher.Dispose();
 
             TimeSpan scanTime1 = DateTime.Now - scanTime0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Management;
@@ -34,10 +35,11 @@ namespace Ocean_Leak_Test.Source
 
         string last_read = "";  // last received string data
         /// <summary>
-        /// Raised by GetAnswerWait and cleared by TaskRx. While it is true, a caller is
-        /// busy-waiting for the next line received.
+        /// Raised before a query is sent and cleared by TaskRx. While it is true, a caller is
+        /// busy-waiting for the next line received; queryLock keeps one query at a time.
         /// </summary>
         bool query = false;     // for query
+        readonly object queryLock = new object();
         #endregion
 
         #region Constant additional code (use with commandWrite)
@@ -131,9 +133,10 @@ namespace Ocean_Leak_Test.Source
             if (this.port != port || IsActive == false)
             {
                 // Polling is started only if it is not already running, so a second loop never
-                // runs against the same port.
+                // runs against the same port. Activate ends a running loop, which is then started
+                // again here.
                 Activate(port);
-                if (doPoll == false)
+                if (pollActive == false)
                 {
                     Identify();
                     StartReading();
@@ -231,21 +234,31 @@ namespace Ocean_Leak_Test.Source
         // combine data with line terminator, then try to send to RS232
         public void WriteText(string data)
         {
-            // indicate is currently busy writing
-            while (busyWriting) ; // do nothing
-            // only continue if port is open
-            if (Serial.IsOpen)
+            // one writer at a time; the lock is released even when the write fails
+            lock (Serial)
             {
-                busyWriting = true;
-                Serial.Write(data + endline);
-                busyWriting = false;
-            }
-            else
-            {
-                if (comGood)
+                // only continue if port is open
+                if (Serial.IsOpen)
                 {
-                    comGood = false;
-                    Debug.Log(this, "communication fail");
+                    busyWriting = true;
+                    try
+                    {
+                        Serial.Write(data + endline);
+                    }
+                    catch (Exception e)
+                    {
+                        comGood = false;
+                        Debug.Log(this, "communication fail", e.Message);
+                    }
+                    busyWriting = false;
+                }
+                else
+                {
+                    if (comGood)
+                    {
+                        comGood = false;
+                        Debug.Log(this, "communication fail");
+                    }
                 }
             }
         }
@@ -284,7 +297,6 @@ namespace Ocean_Leak_Test.Source
         private string GetAnswerWait(int timeout = 1000)
         {
             if (!Serial.IsOpen) return "";
-            query = true;
 
             // calculate timeout
             DateTime time_out = DateTime.Now.AddMilliseconds(1000);
@@ -304,8 +316,12 @@ namespace Ocean_Leak_Test.Source
         // ask device ID
         public string Identify()
         {
-            WriteText(code_identify);
-            return GetAnswerWait(1000);
+            lock (queryLock)
+            {
+                query = true;
+                WriteText(code_identify);
+                return GetAnswerWait(1000);
+            }
         }
         #endregion
 
@@ -359,7 +375,7 @@ namespace Ocean_Leak_Test.Source
         public void SetPressure(double value)
         {
             // data format ":SOUR:PRES 0.1234" means Pressure = 0.1234 BAR
-            string cmd = ":SOUR:PRES " + value.ToString();
+            string cmd = ":SOUR:PRES " + value.ToString(CultureInfo.InvariantCulture);
             WriteText(cmd);
         }
 
@@ -367,18 +383,23 @@ namespace Ocean_Leak_Test.Source
         // return data in BAR unit
         public double GetReading()
         {
-            // send query for pressure reading
-            // expected return data is ":SENS1:PRES 1.23456" means pressure reading is 1.23456 BAR
-            WriteText(":SENS1:PRES?");
+            string[] data_rx;
+            lock (queryLock)
+            {
+                // send query for pressure reading
+                // expected return data is ":SENS1:PRES 1.23456" means pressure reading is 1.23456 BAR
+                query = true;
+                WriteText(":SENS1:PRES?");
 
-            // split received string by space
-            string[] data_rx = GetAnswerWait(1000).Split(' ');
+                // split received string by space
+                data_rx = GetAnswerWait(1000).Split(' ');
+            }
 
             // A missing reply, a reply without a space, or a number that does not parse all return
             // 0. This cannot be told apart from a real zero reading.
             double value = 0;
             // only continue if string splitted has no error
-            if (data_rx.Length > 1) double.TryParse(data_rx[1], out value);
+            if (data_rx.Length > 1) double.TryParse(data_rx[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
             return value;
         }
 
@@ -446,7 +467,16 @@ namespace Ocean_Leak_Test.Source
         public async void StartReading()
         {
             doPoll = true;    // set flag to enable reading polling
-            await Task.Run(() => { PollReading(); }); // keep polling in background
+            try
+            {
+                await Task.Run(() => { PollReading(); }); // keep polling in background
+            }
+            catch (Exception e)
+            {
+                // A failing delegate ends polling, not the program; ChangePort starts it again.
+                pollActive = false;
+                Debug.Log(this, "polling stopped :", e.Message);
+            }
         }
 
         // Stop polling by changing flag to false

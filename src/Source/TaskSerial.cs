@@ -189,7 +189,15 @@ namespace Ocean_Leak_Test.Source
             // write data to serial port only if port is open
             if (Serial.IsOpen)
             {
-                Serial.Write(data + endline);
+                try
+                {
+                    Serial.Write(data + endline);
+                }
+                catch (Exception e)
+                {
+                    comGood = false;
+                    Debug.Log(this, "communication fail", e.Message);
+                }
             }
             else
             {

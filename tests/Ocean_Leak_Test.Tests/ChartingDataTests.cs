@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Ocean_Leak_Test.Source;
@@ -47,6 +49,61 @@ namespace Ocean_Leak_Test.Tests
             string empty = Path.Combine(TempFolder.Make(), "empty");
             new ChartingData().WritePython(empty);
             Assert.False(File.Exists(empty + ".py"));
+        }
+
+        [Fact]
+        public void ChartScriptKeepsPlainNumbersInAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ChartingData chart = new ChartingData { Title = "Part 8" };
+                chart.PumpPressure();
+                Sample(chart, 1234.5, 36.25);
+                chart.DistributePressure();
+                chart.HoldPressure();
+                chart.MeasureLeakage(36.125);
+
+                string name = Path.Combine(TempFolder.Make(), "trial");
+                chart.WritePython(name);
+                string script = File.ReadAllText(name + ".py");
+                Assert.Contains("data_y = np.array([1234.500, 36.250, 36.125])", script);
+                Assert.Matches(@"t_hold = [0-9]+\.[0-9]{3}\r?\n", script);
+                Assert.Matches(@"floor = [0-9]+\.[0-9]{3}\r?\n", script);
+
+                chart.WriteJSON(name + ".json");
+                string json = File.ReadAllText(name + ".json");
+                Assert.Contains("\"pressure (P)\": [1234.500, 36.250, 36.125],", json);
+                Assert.Contains("\"PressureP2\": 36.125,", json);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ChartLaunchWithoutPythonKeepsTheProgramRunning()
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", TempFolder.Make());
+            try
+            {
+                ChartingData chart = new ChartingData { Title = "Part 9" };
+                chart.PumpPressure();
+                Sample(chart, 40, 36);
+                chart.MeasureLeakage(35.9);
+
+                string name = Path.Combine(TempFolder.Make(), "trial");
+                chart.WritePython(name, true);
+                Thread.Sleep(1000);
+                Assert.True(File.Exists(name + ".py"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
     }
 }
