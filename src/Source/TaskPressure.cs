@@ -66,7 +66,6 @@ namespace Ocean_Leak_Test.Source
             endline = "\n";
             delegateReadings = new List<delegateReading>();
             EnableRead();
-            busyWriting = false;
         }
 
         // get all available serial port
@@ -240,7 +239,6 @@ namespace Ocean_Leak_Test.Source
                 // only continue if port is open
                 if (Serial.IsOpen)
                 {
-                    busyWriting = true;
                     try
                     {
                         Serial.Write(data + endline);
@@ -250,7 +248,6 @@ namespace Ocean_Leak_Test.Source
                         comGood = false;
                         Debug.Log(this, "communication fail", e.Message);
                     }
-                    busyWriting = false;
                 }
                 else
                 {
@@ -262,7 +259,6 @@ namespace Ocean_Leak_Test.Source
                 }
             }
         }
-        bool busyWriting = false;   // busy sending data to serial port
         #endregion
 
         #region Read
