@@ -9,14 +9,13 @@ using Ocean_Leak_Test.Source;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using HWindow = System.Windows.Window;
 
 namespace Ocean_Leak_Test
 {
   /// <summary>
   /// Interaction logic for MainWindow.xaml
   /// </summary>
-  public partial class MainWindow : HWindow
+  public partial class MainWindow : Window
   {
     private ApplicationTask applicationTask;
     private UiMethod uiMethod;
