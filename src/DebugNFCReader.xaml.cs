@@ -14,7 +14,7 @@ namespace Ocean_Leak_Test
 
         private TaskNFC taskNFC;
 
-        private List<NFCReader> nFCReaders;
+        private List<NFCReader> nfcReaders;
 
         private Thread threadScan;
         private bool loopActive;
@@ -26,10 +26,10 @@ namespace Ocean_Leak_Test
 
             // Lists readers by device name and pre-fills the path with the first one found. If
             // none is found, the path stays empty until typed.
-            nFCReaders = TaskNFC.ScanNFCDevices("DE-620R Contactless Reader");
-            if (nFCReaders.Count > 0)
+            nfcReaders = TaskNFC.ScanNFCDevices("DE-620R Contactless Reader");
+            if (nfcReaders.Count > 0)
             {
-                txtPath.Text = nFCReaders[0].deviceInstancePath;
+                txtPath.Text = nfcReaders[0].deviceInstancePath;
             }
             loopActive = false;            
             Closed += (sender, e) => loopActive = false;

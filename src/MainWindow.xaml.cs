@@ -226,22 +226,22 @@ namespace Ocean_Leak_Test
       applicationTask.SetUiMethod(ref uiMethod);
 
     }
-    private void SetCavityMargin(int a, int b, int c, int d)
+    private void SetCavityMargin(int left, int top, int right, int bottom)
     {
-      txtStatus1.Margin = new Thickness(a, b, c, d);
-      txtStatus2.Margin = new Thickness(a, b, c, d);
-      txtStatus3.Margin = new Thickness(a, b, c, d);
-      txtStatus4.Margin = new Thickness(a, b, c, d);
+      txtStatus1.Margin = new Thickness(left, top, right, bottom);
+      txtStatus2.Margin = new Thickness(left, top, right, bottom);
+      txtStatus3.Margin = new Thickness(left, top, right, bottom);
+      txtStatus4.Margin = new Thickness(left, top, right, bottom);
 
-      txtReport1.Margin = new Thickness(a, b, c, d);
-      txtReport2.Margin = new Thickness(a, b, c, d);
-      txtReport3.Margin = new Thickness(a, b, c, d);
-      txtReport4.Margin = new Thickness(a, b, c, d);
+      txtReport1.Margin = new Thickness(left, top, right, bottom);
+      txtReport2.Margin = new Thickness(left, top, right, bottom);
+      txtReport3.Margin = new Thickness(left, top, right, bottom);
+      txtReport4.Margin = new Thickness(left, top, right, bottom);
 
-      txtInstruction1.Margin = new Thickness(a, b, c, d);
-      txtInstruction2.Margin = new Thickness(a, b, c, d);
-      txtInstruction3.Margin = new Thickness(a, b, c, d);
-      txtInstruction4.Margin = new Thickness(a, b, c, d);
+      txtInstruction1.Margin = new Thickness(left, top, right, bottom);
+      txtInstruction2.Margin = new Thickness(left, top, right, bottom);
+      txtInstruction3.Margin = new Thickness(left, top, right, bottom);
+      txtInstruction4.Margin = new Thickness(left, top, right, bottom);
     }
 
     private void InitializeHardwareInfo()
@@ -418,7 +418,7 @@ namespace Ocean_Leak_Test
       tsCavity = new TimeSpan(DateTime.Now.Ticks - startTimeCavity.Ticks);
       return ConvertTime(tsCavity);
     }
-    public void StartMainTimer(int a)
+    public void StartMainTimer(int cavity)
     {
       startTimeMain = DateTime.Now;
       mainTimer.Start();

@@ -11,7 +11,7 @@ namespace Ocean_Leak_Test
     {
         private string message;
         private int count;
-        private DispatcherTimer dispatherTimer;
+        private DispatcherTimer dispatcherTimer;
         
         /// <summary>
         /// The timer starts at construction, so the status text appears after the first 350 ms
@@ -23,10 +23,10 @@ namespace Ocean_Leak_Test
             this.message = message;
             count = 0;
 
-            dispatherTimer = new DispatcherTimer();
-            dispatherTimer.Interval = TimeSpan.FromMilliseconds(350);
-            dispatherTimer.Tick += Timer_Tick;
-            dispatherTimer.Start();            
+            dispatcherTimer = new DispatcherTimer();
+            dispatcherTimer.Interval = TimeSpan.FromMilliseconds(350);
+            dispatcherTimer.Tick += Timer_Tick;
+            dispatcherTimer.Start();            
         }
         private void Timer_Tick(object sender, EventArgs e)
         {
@@ -42,7 +42,7 @@ namespace Ocean_Leak_Test
         /// </summary>
         public void Terminate()
         {
-            dispatherTimer.Stop();
+            dispatcherTimer.Stop();
             this.Close();
         }
     }

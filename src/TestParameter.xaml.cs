@@ -44,7 +44,7 @@ namespace Ocean_Leak_Test
         private Thread threadTest;
         private int cavity;
         private TestState testState;
-        private DispatcherTimer dispatherTimer;
+        private DispatcherTimer dispatcherTimer;
         private DateTime startTime;
         private Source.Parameter parameter;
         private double pressureP1;  // before test
@@ -71,11 +71,11 @@ namespace Ocean_Leak_Test
 
             // A 15 ms tick only refreshes the elapsed-time box; the test sequence keeps its own
             // timing in GoToState.
-            dispatherTimer = new DispatcherTimer
+            dispatcherTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(15)
             };
-            dispatherTimer.Tick += Timer_Tick;
+            dispatcherTimer.Tick += Timer_Tick;
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace Ocean_Leak_Test
             }
             // A stop can end the loop in any state, so the timer stops and the controller,
             // cylinders and valves are switched off as on closing.
-            dispatherTimer.Stop();
+            dispatcherTimer.Stop();
             WinClose(null, null);
             testEnable = !taskArduino.GetEStop();
         }
@@ -541,29 +541,29 @@ namespace Ocean_Leak_Test
         /// </summary>
         private bool CylinderPress(int cavity, bool wait = true)
         {
-            bool front = false;
+            bool stop = false;
             if (taskArduino.GetCurtain())
             {
-                front = true;
-                return !front;
+                stop = true;
+                return !stop;
             }
             taskArduino.SetRelay(cavity, 1);
             if (wait)
             {
                 if (!taskArduino.WaitSensor(cavity, 2000, false))
                 {
-                    front = true;
+                    stop = true;
                 }
             }
             else
             {
                 Thread.Sleep(10);
             }
-            if (front)
+            if (stop)
             {
                 CylinderRelease(cavity);
             }
-            return !front;
+            return !stop;
         }
 
         private void CylinderRelease(int cavity)
@@ -575,12 +575,12 @@ namespace Ocean_Leak_Test
         public void StartTimer()
         {
             startTime = DateTime.Now;
-            dispatherTimer.Start();
+            dispatcherTimer.Start();
         }
 
         public string StopTimer()
         {
-            dispatherTimer.Stop();
+            dispatcherTimer.Stop();
             TimeSpan totalSpan = new TimeSpan(DateTime.Now.Ticks - startTime.Ticks);
 
             string s = ConvertTime(totalSpan);

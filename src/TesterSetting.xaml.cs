@@ -27,13 +27,13 @@ namespace Ocean_Leak_Test
         private Configuration config;
         List<PortInfo> serials;
         List<Baudrate> baudrates;
-        private bool confAduinoDirty;
+        private bool confArduinoDirty;
         private bool confPaceDirty;
 
         public TesterSetting()
         {
             InitializeComponent();
-            confAduinoDirty = false;
+            confArduinoDirty = false;
             confPaceDirty = false;
         }
 

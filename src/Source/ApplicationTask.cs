@@ -209,17 +209,17 @@ namespace Ocean_Leak_Test.Source
         private void InitConfig()
         {
             string path = CommonParameter.FilePathConfig;
-            bool printLog = false;
+            bool configMissing = false;
 
             if (!System.IO.File.Exists(path))
             {
-                printLog = true;
+                configMissing = true;
             }
             config = CommonParameter.Config;
 
             // With no config file yet, the defaults are written as cavity 1's parameters.
             // Otherwise the stored cavity 1 parameters become the starting set.
-            if (printLog)
+            if (configMissing)
             {
                 config.Parameter1 = parameter;
             }
@@ -248,23 +248,23 @@ namespace Ocean_Leak_Test.Source
             // CheckIdStatus of zero means the ID has no earlier result. A negative value means it
             // previously failed, and a positive value means it previously passed. A retest
             // therefore moves one count between Pass and Fail instead of adding a new part.
-            int i = dataManager.CheckIdStatus(reportData.NFC_ID);
+            int idStatus = dataManager.CheckIdStatus(reportData.NFC_ID);
             // Placeholder IDs ("No ID - Cavity n") are always counted as new parts when MES is
             // off, so repeated unscanned parts are never merged with one another.
             if (!enableMES && reportData.NFC_ID.StartsWith("No ID"))
             {
-                i = 0;
+                idStatus = 0;
             }
 
             if (reportData.Pass)
             {
                 // A pass on a new or previously failed ID adds a pass. For a previously failed ID,
                 // the old fail is also removed.
-                if (i <= 0)
+                if (idStatus <= 0)
                 {
                     testCount.Pass++;
                 }
-                if (i < 0)
+                if (idStatus < 0)
                 {
                     testCount.Fail--;
                 }
@@ -273,11 +273,11 @@ namespace Ocean_Leak_Test.Source
             {
                 // A fail on a new or previously passed ID adds a fail. For a previously passed ID,
                 // the old pass is also removed.
-                if (i >= 0)
+                if (idStatus >= 0)
                 {
                     testCount.Fail++;
                 }
-                if (i > 0)
+                if (idStatus > 0)
                 {
                     testCount.Pass--;
                 }
@@ -893,7 +893,7 @@ namespace Ocean_Leak_Test.Source
                 }
                 else if (testCavityEnable[ca - 1] || testCavityEnable[cb - 1])
                 {
-                    bool pair;
+                    bool secondReady;
                     bool start = false;
                     // After a deferred reload, loading always restarts at the first cavity of the
                     // pair, so that both cavities are released together.
@@ -903,10 +903,10 @@ namespace Ocean_Leak_Test.Source
                     }
                     if (currentLoadingCavity == ca)
                     {
-                        bool a = !testCavityEnable[ca - 1] || (cavityState[ca - 1] == CavityState.Idle);
-                        pair = !testCavityEnable[cb - 1] || (cavityState[cb - 1] == CavityState.Idle);
+                        bool firstReady = !testCavityEnable[ca - 1] || (cavityState[ca - 1] == CavityState.Idle);
+                        secondReady = !testCavityEnable[cb - 1] || (cavityState[cb - 1] == CavityState.Idle);
 
-                        if (a && pair)
+                        if (firstReady && secondReady)
                         {
                             resetLoading = false;
                             CylinderRelease(ca);
@@ -916,10 +916,10 @@ namespace Ocean_Leak_Test.Source
                     }
                     if (currentLoadingCavity == cb)
                     {
-                        bool a = !testCavityEnable[ca - 1] || (cavityState[ca - 1] == CavityState.ReadyWait);
-                        pair = !testCavityEnable[cb - 1] || (cavityState[cb - 1] == CavityState.Idle);
+                        bool firstReady = !testCavityEnable[ca - 1] || (cavityState[ca - 1] == CavityState.ReadyWait);
+                        secondReady = !testCavityEnable[cb - 1] || (cavityState[cb - 1] == CavityState.Idle);
 
-                        if (a && pair)
+                        if (firstReady && secondReady)
                         {
                             start = true;
                         }
@@ -1364,12 +1364,12 @@ namespace Ocean_Leak_Test.Source
             Thread.Sleep(10);
         }
 
-        private void WriteReport(int cvt, string text)
+        private void WriteReport(int cavity, string text)
         {
             // The whole accumulated text is sent each time, so the cavity panel shows every line
             // of the current test. StartCavity clears this text.
             currentReport += text;
-            uiMethod.f_WriteReportCavity(cvt, currentReport, "");
+            uiMethod.f_WriteReportCavity(cavity, currentReport, "");
             currentReport += Environment.NewLine;
         }
 

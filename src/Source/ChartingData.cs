@@ -209,21 +209,21 @@ namespace Ocean_Leak_Test.Source
             string strTime = string.Join(", ", data_X);
             string strValue = string.Join(", ", data_Y);
 
-            string he = Environment.NewLine;
-            string content = "{" + he;
-            content += string.Format("    \"time (t)\": [{0}],{1}", strTime, he);
-            content += string.Format("    \"pressure (P)\": [{0}],{1}", strValue, he);
-            content += he;
-            content += string.Format("    \"timePumpPressure\": {0},{1}", 0, he);
-            content += string.Format("    \"timeDistributePressure\": {0},{1}", TimeToDataX(timeDistributePressure), he);
-            content += string.Format("    \"timeHoldPressure\": {0},{1}", TimeToDataX(timeHoldPressure), he);
-            content += string.Format("    \"timeMeasureLeakage\": {0},{1}", TimeToDataX(timeMeasureLeakage), he);
-            content += he;
-            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP1\": {0},{1}", PressureP1, he);
-            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP2\": {0},{1}", PressureP2, he);
-            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureLeakage\": {0},{1}", PressureLeakage, he);
-            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureHighest\": {0},{1}", PressureHighest, he);
-            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureEdgeLow\": {0}{1}", PressureEdgeLow, he);
+            string newLine = Environment.NewLine;
+            string content = "{" + newLine;
+            content += string.Format("    \"time (t)\": [{0}],{1}", strTime, newLine);
+            content += string.Format("    \"pressure (P)\": [{0}],{1}", strValue, newLine);
+            content += newLine;
+            content += string.Format("    \"timePumpPressure\": {0},{1}", 0, newLine);
+            content += string.Format("    \"timeDistributePressure\": {0},{1}", TimeToDataX(timeDistributePressure), newLine);
+            content += string.Format("    \"timeHoldPressure\": {0},{1}", TimeToDataX(timeHoldPressure), newLine);
+            content += string.Format("    \"timeMeasureLeakage\": {0},{1}", TimeToDataX(timeMeasureLeakage), newLine);
+            content += newLine;
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP1\": {0},{1}", PressureP1, newLine);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureP2\": {0},{1}", PressureP2, newLine);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureLeakage\": {0},{1}", PressureLeakage, newLine);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureHighest\": {0},{1}", PressureHighest, newLine);
+            content += string.Format(CultureInfo.InvariantCulture, "    \"PressureEdgeLow\": {0}{1}", PressureEdgeLow, newLine);
             content += "}";
 
             File.WriteAllText(filename, content);

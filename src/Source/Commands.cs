@@ -24,10 +24,6 @@ namespace Ocean_Leak_Test.Source
 
         public static RoutedUICommand DebugProcess = new RoutedUICommand("Debug Process", "DebugProcess", typeof(Commands));
 
-        /// <summary>
-        /// The command name string differs in spelling from the field name, and command bindings
-        /// look it up by that string.
-        /// </summary>
-        public static RoutedUICommand TestParameter = new RoutedUICommand("Test Parameter", "TestParamater", typeof(Commands));
+        public static RoutedUICommand TestParameter = new RoutedUICommand("Test Parameter", "TestParameter", typeof(Commands));
     }
 }

@@ -51,7 +51,7 @@ namespace Ocean_Leak_Test.Source
                 OldWriter = Console.Out;
                 // The original console is kept in OldWriter so Log can still print to it while all
                 // other console output is discarded.
-                Console.SetOut(NopeWriter);
+                Console.SetOut(NullWriter);
             }
             catch (Exception e)
             {
@@ -64,7 +64,7 @@ namespace Ocean_Leak_Test.Source
             WriteLog();
         }
 
-        static TextWriter NopeWriter = TextWriter.Null;
+        static TextWriter NullWriter = TextWriter.Null;
 
 
         public static async void Log(params object[] objs)
@@ -86,7 +86,7 @@ namespace Ocean_Leak_Test.Source
             {
                 Console.SetOut(OldWriter);
                 Console.WriteLine(text);
-                Console.SetOut(NopeWriter);
+                Console.SetOut(NullWriter);
             }
             if (texts == null)
             {
