@@ -22,8 +22,8 @@ namespace Ocean_Leak_Test
         {
             set
             {
-                img.Source = (value == true) ? imgSuccess : imgError;
-                textBlock.Text = (value == true) ? "" : label;
+                img.Source = value ? imgSuccess : imgError;
+                textBlock.Text = value ? "" : label;
             }
         }
 

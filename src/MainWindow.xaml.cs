@@ -372,7 +372,7 @@ namespace Ocean_Leak_Test
       // routing.
       if (sendBy.Name == "txtNfcId")
       {
-        info.NfcId = (txtNfcId.Text);
+        info.NfcId = txtNfcId.Text;
       }
       else if (sendBy.Name == "txtOperatorID")
       {

@@ -139,7 +139,7 @@ namespace Ocean_Leak_Test
             mainGrid.Children.Add(txt);
             txt.SetValue(Grid.ColumnProperty, x);
             txt.SetValue(Grid.RowProperty, y);
-            return (txt);
+            return txt;
         }
 
         private void ApplySetting()
@@ -296,8 +296,7 @@ namespace Ocean_Leak_Test
             {
                 return;
             }
-            int num = Convert.ToInt32(((Button)sender).Tag);
-            cavity = num;
+            cavity = Convert.ToInt32(((Button)sender).Tag);
 
             // Parameters are read from the editors as shown, not from the saved config, so a trial
             // run uses unsaved edits.
@@ -424,7 +423,7 @@ namespace Ocean_Leak_Test
                 // 0.020.
                 case TestState.MeasureLeakage:
                     pressureP2 = GetPressure();
-                    pressureLeak = (pressureP1 - pressureP2);
+                    pressureLeak = pressureP1 - pressureP2;
                     chart.MeasureLeakage(pressureP2);
                     chart.PressureLeakage = pressureLeak;
                     SetText(txtP1, string.Format("{0:N3} ({1:N3})", pressureP1, chart.PressureP1));
@@ -532,7 +531,7 @@ namespace Ocean_Leak_Test
         /// </summary>
         private void SetValve(int cavity, int value)
         {
-            taskArduino.SetRelay((4 + cavity), value);
+            taskArduino.SetRelay(4 + cavity, value);
         }
 
         /// <summary>
@@ -544,8 +543,7 @@ namespace Ocean_Leak_Test
             bool stop = false;
             if (taskArduino.GetCurtain())
             {
-                stop = true;
-                return !stop;
+                return false;
             }
             taskArduino.SetRelay(cavity, 1);
             if (wait)

@@ -1334,8 +1334,7 @@ namespace Ocean_Leak_Test.Source
             bool stop = false;
             if (taskArduino.GetCurtain())
             {
-                stop = true;
-                return !stop;
+                return false;
             }
             taskArduino.SetRelay(cavity, 1);
             if (wait)

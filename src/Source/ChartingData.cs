@@ -78,11 +78,10 @@ namespace Ocean_Leak_Test.Source
 
         public double CalculateSlope()
         {
-            double result = 0;
             // The divisor is the time between the two sample points, so both X1 and X2 must
             // have been set (HoldPressure and MeasureLeakage) before this is called. With no
             // time between them, the result is infinity or NaN.
-            result = this.PressureLeakage / (SlopeX2.Seconds - SlopeX1.Seconds);
+            double result = this.PressureLeakage / (SlopeX2.Seconds - SlopeX1.Seconds);
             // The sign is forced negative so a positive leakage still reads as a falling slope.
             // For example, leakage 0.5 from 10 s to 35 s gives 0.02, which becomes -0.02 and
             // then -20 after scaling.

@@ -95,14 +95,12 @@ namespace Ocean_Leak_Test.Source
         {
             dtTest = new DataTable("Test-Data");
 
-            TestReport report = new TestReport();
             System.Reflection.PropertyInfo[] propertyInfos = typeof(TestReport).GetProperties();
             foreach (var item in propertyInfos) 
                 dtTest.Columns.Add(item.Name, item.PropertyType);
      
             dataSet.Tables.Add(dtTest);
-            // Resets numbering after the throwaway report made above, so loaded or new reports
-            // start counting from 1.
+            // Resets numbering, so loaded or new reports start counting from 1.
             TestReport.SetIndex(0);
         }
 

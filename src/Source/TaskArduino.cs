@@ -277,7 +277,7 @@ namespace Ocean_Leak_Test.Source
                 // Timeout is logged and returns false, as does a curtain trigger.
                 if (diff >= wait) //if WAITING SENSOR TIME-OUT
                 {
-                    string source = $@"!!! failed getting sensor input within timeout ({(float)timeout / 1000d}s) !!!";
+                    string source = $@"!!! failed getting sensor input within timeout ({timeout / 1000d}s) !!!";
                     source += Environment.NewLine + $"!!! cylinder sensor cavity {cavity} !!!";
                     Debug.Log(source);
                     return false;

@@ -216,15 +216,13 @@ namespace Ocean_Leak_Test.Source
             // Only devices that Windows reports with no configuration error are listed.
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-            List<ManagementObject> deviceCollection = new List<ManagementObject>();
             // ใช้ LINQ ดึงข้อมูลและแปลงเป็น List<ManagementObject>
-            deviceCollection = searcher.Get().Cast<ManagementObject>().ToList();
+            List<ManagementObject> deviceCollection = searcher.Get().Cast<ManagementObject>().ToList();
             searcher.Dispose();
 
             foreach (ManagementObject device in deviceCollection)
             {
-                object o = new object();
-                o = device.GetPropertyValue("Caption");
+                object o = device.GetPropertyValue("Caption");
                 if (o == null) continue;
                 string name = o.ToString();
 
@@ -264,7 +262,6 @@ namespace Ocean_Leak_Test.Source
         /// </summary>
         public static bool countDevice()
         {
-            DateTime scanTime0 = DateTime.Now;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
             int count = 0;
             using (ManagementObjectCollection deviceCollection = searcher.Get())
@@ -277,10 +274,9 @@ namespace Ocean_Leak_Test.Source
             }
             searcher.Dispose();
 
-            TimeSpan scanTime1 = DateTime.Now - scanTime0;
             if (count != lastDeviceCount)
             {
-                bool addNew = count > lastDeviceCount ? true : false;
+                bool addNew = count > lastDeviceCount;
 
                 lastDeviceCount = count;
                 return addNew;
@@ -298,15 +294,13 @@ namespace Ocean_Leak_Test.Source
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-            List<ManagementObject> deviceCollection = new List<ManagementObject>();
             // ใช้ LINQ ดึงข้อมูลและแปลงเป็น List<ManagementObject>
-            deviceCollection = searcher.Get().Cast<ManagementObject>().ToList();
+            List<ManagementObject> deviceCollection = searcher.Get().Cast<ManagementObject>().ToList();
             searcher.Dispose();
 
             foreach (ManagementObject device in deviceCollection)
             {
-                object o = new object();
-                o = device.GetPropertyValue("Caption");
+                object o = device.GetPropertyValue("Caption");
                 if (o == null) continue;
                 string name = o.ToString();
                 

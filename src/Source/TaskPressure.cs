@@ -76,10 +76,9 @@ namespace Ocean_Leak_Test.Source
             // query all device that has no management error
             var mos = new ManagementObjectSearcher(@"SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-            List<ManagementObject> things = new List<ManagementObject>();
             // Materialised into a list so the searcher can be disposed before the captions are
             // scanned.
-            things = mos.Get().Cast<ManagementObject>().ToList();
+            List<ManagementObject> things = mos.Get().Cast<ManagementObject>().ToList();
             mos.Dispose();
 
             // find port with regex COM#, where # = number
@@ -87,8 +86,7 @@ namespace Ocean_Leak_Test.Source
 
             foreach (ManagementObject thing in things)
             {
-                object capObj = new object();
-                capObj = thing.GetPropertyValue("Caption");
+                object capObj = thing.GetPropertyValue("Caption");
                 if (capObj != null)
                 {
                     string capStr = capObj.ToString();
@@ -116,7 +114,6 @@ namespace Ocean_Leak_Test.Source
         {
             List<SerialPortDevice> portDevice = ScanPortDevices();
             List<string> ports = new List<string>();
-            Regex pattern = new Regex(@"COM\d+");
 
             foreach (SerialPortDevice s in portDevice)
             {

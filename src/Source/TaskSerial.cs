@@ -63,8 +63,7 @@ namespace Ocean_Leak_Test.Source
             // query all device that has no management error
             var mos = new ManagementObjectSearcher(@"SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-            List<ManagementObject> things = new List<ManagementObject>();
-            things = mos.Get().Cast<ManagementObject>().ToList();
+            List<ManagementObject> things = mos.Get().Cast<ManagementObject>().ToList();
             mos.Dispose();
 
             // find port with regex COM#, where # = number
@@ -72,8 +71,7 @@ namespace Ocean_Leak_Test.Source
 
             foreach (ManagementObject thing in things)
             {
-                object capObj = new object();
-                capObj = thing.GetPropertyValue("Caption");
+                object capObj = thing.GetPropertyValue("Caption");
                 if (capObj != null)
                 {
                     string capStr = capObj.ToString();
@@ -97,7 +95,6 @@ namespace Ocean_Leak_Test.Source
         {
             List<SerialPortDevice> portDevice = ScanPortDevices();
             List<string> ports = new List<string>();
-            Regex pattern = new Regex(@"COM\d+");
 
             foreach(SerialPortDevice s in portDevice)
             {
