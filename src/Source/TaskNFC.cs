@@ -196,7 +196,7 @@ namespace Ocean_Leak_Test.Source
                     if (nfc_id != string.Empty)
                         rx_delegate(nfc_id);
                 }
-                Task.Delay(50).Wait();
+                Task.Delay(scanInterval).Wait();
             }
         }
 

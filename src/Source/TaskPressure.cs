@@ -292,7 +292,7 @@ namespace Ocean_Leak_Test.Source
             if (!Serial.IsOpen) return "";
 
             // calculate timeout
-            DateTime time_out = DateTime.Now.AddMilliseconds(1000);
+            DateTime time_out = DateTime.Now.AddMilliseconds(timeout);
 
             // busy waiting
             while (query)
@@ -368,7 +368,7 @@ namespace Ocean_Leak_Test.Source
         public void SetPressure(double value)
         {
             // data format ":SOUR:PRES 0.1234" means Pressure = 0.1234 BAR
-            string cmd = ":SOUR:PRES " + value.ToString(CultureInfo.InvariantCulture);
+            string cmd = code_SET_point + " " + value.ToString(CultureInfo.InvariantCulture);
             WriteText(cmd);
         }
 
@@ -382,7 +382,7 @@ namespace Ocean_Leak_Test.Source
                 // send query for pressure reading
                 // expected return data is ":SENS1:PRES 1.23456" means pressure reading is 1.23456 BAR
                 query = true;
-                WriteText(":SENS1:PRES?");
+                WriteText(code_READING + "?");
 
                 // split received string by space
                 data_rx = GetAnswerWait(1000).Split(' ');
