@@ -347,9 +347,9 @@ namespace Ocean_Leak_Test
             {
                 SetColor(btnStart, "x");
                 SetColor(btnStop, "x");
-                foreach (Button by in buttons)
+                foreach (Button button in buttons)
                 {
-                    SetColor(by, "x");
+                    SetColor(button, "x");
                 }
                 taskArduino.ClearInputAndSensor();
             }
